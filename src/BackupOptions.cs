@@ -1,0 +1,9 @@
+namespace TemplateBackup
+{
+    public class BackupOptions
+    {
+        public bool BackupFingerprints { get; set; }
+
+        public bool BackupFaceprints { get; set; }
+    }
+}
