@@ -130,7 +130,7 @@ namespace TemplateBackup
         static async Task<zkemkeeper.CZKEM> ConnectAsync(IPAddress address, int port)
         {
             return await Task.Factory.StartNew(() => {
-                var keeper = (zkemkeeper.CZKEM) Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00853A19-BD51-419B-9269-2DABE57EB61F")));
+                var keeper = new zkemkeeper.CZKEM();
                 if (keeper.Connect_Net(address.ToString(), port))
                     return keeper;
                 else
