@@ -105,7 +105,7 @@ namespace TemplateBackup
             tftClock.ReadingFaceprints   += (s, e) => { WriteLine("Reading faceprints."); };
             tftClock.WritingUsers      += (s, e) => { WriteLine("Restoring users."); };
             tftClock.WritingFingerprints += (s, e) => { WriteLine("Restoring fingerprints."); };
-            tftClock.WritingFingerprints   += (s, e) => { WriteLine("Restoring faceprints."); };
+            tftClock.WritingFaceprints   += (s, e) => { WriteLine("Restoring faceprints."); };
             tftClock.ClearingUsers     += (s, e) => { WriteLine("Clearing users."); };
 
             return tftClock;

@@ -8,6 +8,7 @@ namespace TemplateBackup.Tests
     // each test keeps to its own port, so that tests running side by side never meet.
     static class ClockFiles
     {
+        public static readonly string[] BackupFiles = { BackupFilenames.Users, BackupFilenames.Fingerprints, BackupFilenames.Faceprints };
         static readonly string folder;
 
         static ClockFiles()
@@ -21,6 +22,15 @@ namespace TemplateBackup.Tests
             var path = Path.Combine(Path.GetTempPath(), "TemplateBackup.Tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        // A backup folder holding these lines, file by file.
+        public static string WriteBackup(params string[][] lines)
+        {
+            var folder = NewFolder();
+            for (int i = 0; i < lines.Length; i++)
+                File.WriteAllLines(Path.Combine(folder, BackupFiles[i]), lines[i]);
+            return folder;
         }
 
         public static void Write(int port, params string[] lines)

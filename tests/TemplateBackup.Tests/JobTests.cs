@@ -10,15 +10,6 @@ namespace TemplateBackup.Tests
     public class JobTests
     {
         static readonly BackupOptions AllTemplates = new BackupOptions { BackupFingerprints = true, BackupFaceprints = true };
-        static readonly string[] Files = { BackupFilenames.Users, BackupFilenames.Fingerprints, BackupFilenames.Faceprints };
-
-        static string WriteBackup(params string[][] lines)
-        {
-            var folder = ClockFiles.NewFolder();
-            for (int i = 0; i < lines.Length; i++)
-                File.WriteAllLines(Path.Combine(folder, Files[i]), lines[i]);
-            return folder;
-        }
 
         // The lines that a backup of these users holds, file by file.
         static string[][] Lines(IList<User> users)
@@ -55,13 +46,13 @@ namespace TemplateBackup.Tests
                 new[] { "1|Ann|1234|0|True", "2|Bob||14|False" },
                 new[] { "1|0|F0", "1|6|F6" },
                 new[] { "1|FACE1" }
-            }, Files.Select(f => File.ReadAllLines(Path.Combine(folder, f))));
+            }, ClockFiles.BackupFiles.Select(f => File.ReadAllLines(Path.Combine(folder, f))));
         }
 
         [Fact]
         public async Task Restore_PutsTheBackupOntoAClearedClock()
         {
-            var folder = WriteBackup(new[] { "1|Ann|1234|0|True", "2|Bob||14|False" }, new[] { "1|6|F6" }, new[] { "1|FACE1" });
+            var folder = ClockFiles.WriteBackup(new[] { "1|Ann|1234|0|True", "2|Bob||14|False" }, new[] { "1|6|F6" }, new[] { "1|FACE1" });
             ClockFiles.Write(4371, "TFT", "User|9|Old||0|True", "Finger|9|0|OLD");
             var options = new RestoreOptions { ClearUsers = true, RestoreFingerprints = true, RestoreFaceprints = true };
 

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -101,6 +102,35 @@ namespace TemplateBackup.Tests
                 Assert.NotEmpty(Click(form, "BackupButton"));
 
                 Assert.Empty(Click(form, "ClearOutputButton"));
+            }
+        }
+
+        [Fact]
+        public void Restore_LogsEachTickedPartAsItStarts()
+        {
+            var folder = ClockFiles.WriteBackup(new[] { "1|Ann||0|True" }, new[] { "1|0|F0" }, new[] { "1|FACE1" });
+            ClockFiles.Write(4381, "TFT");
+            var ticks = new[]
+            {
+                new { Fingerprints = true, Faceprints = false, Parts = new[] { "users", "fingerprints" } },
+                new { Fingerprints = false, Faceprints = true, Parts = new[] { "users", "faceprints" } },
+                new { Fingerprints = true, Faceprints = true, Parts = new[] { "users", "fingerprints", "faceprints" } }
+            };
+
+            using (var form = Open())
+            {
+                Enter(form, "127.0.0.1", "4381");
+                Get<TextBox>(form, "LocationTextBox").Text = folder;
+                foreach (var tick in ticks)
+                {
+                    Get<CheckBox>(form, "FingerprintCheckBox").Checked = tick.Fingerprints;
+                    Get<CheckBox>(form, "FaceprintCheckBox").Checked = tick.Faceprints;
+                    Get<TextBox>(form, "OutputTextBox").Clear();
+
+                    var log = Click(form, "RestoreButton").Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                    Assert.Equal(tick.Parts.Select(part => "Restoring " + part + "."), log.Where(line => line.StartsWith("Restoring ") && line != "Restoring information."));
+                    Assert.Equal("Restoration finished.", log.Last());
+                }
             }
         }
     }
