@@ -45,7 +45,7 @@ namespace zkemkeeper
             if (!File.Exists(this.path))
                 return false;
 
-            var lines = File.ReadAllLines(this.path).Where(line => line.Trim().Length > 0).ToList();
+            var lines = File.ReadAllLines(this.path).Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
             this.kind = lines.FirstOrDefault();
             this.records.Clear();
             this.records.AddRange(lines.Skip(1).Select(line => line.Split('|')));
@@ -54,7 +54,7 @@ namespace zkemkeeper
 
         public bool IsTFTMachine(int machineNumber)
         {
-            return this.kind != null && this.kind.Trim() == "TFT";
+            return this.kind == "TFT";
         }
 
         public bool ClearData(int machineNumber, int dataFlag)
@@ -83,7 +83,7 @@ namespace zkemkeeper
 
         public bool ReadAllUserID(int machineNumber)
         {
-            this.usersToRead = new Queue<string[]>(this.records.Where(record => record[0] == "User" && record.Length >= 6));
+            this.usersToRead = new Queue<string[]>(this.records.Where(record => record[0] == "User"));
             return true;
         }
 
