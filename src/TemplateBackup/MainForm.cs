@@ -64,22 +64,27 @@ namespace TemplateBackup
                 SetConnectStatus(true);
 
                 if (keeper.IsTFTMachine(1)) {
-                    var options   = GetBackupOptions();
-                    var tftClock  = CreateTftClock(keeper);
-                    var users     = await tftClock.ReadUsersAsync(options);
+                    try {
+                        var options   = GetBackupOptions();
+                        var tftClock  = CreateTftClock(keeper);
+                        var users     = await tftClock.ReadUsersAsync(options);
 
-                    WriteLine("");
-                    WriteLine("Read Users: " + users.Count);
-                    if (options.BackupFingerprints)
-                        WriteLine("Read Fingerprints: " + users.SelectMany(u => u.Fingerprints).Count());
-                    if (options.BackupFaceprints)
-                        WriteLine("Read Faceprints: "    + users.Count(u => u.Faceprint.HasData));
-                    WriteLine("Saving information.");
+                        WriteLine("");
+                        WriteLine("Read Users: " + users.Count);
+                        if (options.BackupFingerprints)
+                            WriteLine("Read Fingerprints: " + users.SelectMany(u => u.Fingerprints).Count());
+                        if (options.BackupFaceprints)
+                            WriteLine("Read Faceprints: "    + users.Count(u => u.Faceprint.HasData));
+                        WriteLine("Saving information.");
 
-                    using (var writer = TemplateWriter.CreateFileWriter(LocationTextBox.Text, options)) {
-                        await writer.WriteAsync(users);
+                        using (var writer = TemplateWriter.CreateFileWriter(LocationTextBox.Text, options)) {
+                            await writer.WriteAsync(users);
+                        }
+                        WriteLine("Information saved.");
                     }
-                    WriteLine("Information saved.");
+                    catch (Exception exception) {
+                        WriteLine(exception.Message);
+                    }
                 }
                 else {
                     WriteLine("Only TFT clocks are supported.");
@@ -212,22 +217,27 @@ namespace TemplateBackup
                 SetConnectStatus(true);
 
                 if (keeper.IsTFTMachine(1)) {
-                    var options  = GetRestoreOptions();
-                    var tftClock = CreateTftClock(keeper);
-                    IList<User> users;
+                    try {
+                        var options  = GetRestoreOptions();
+                        var tftClock = CreateTftClock(keeper);
+                        IList<User> users;
 
-                    WriteLine("Restoring information.");
-                    using (var reader = TemplateReader.CreateFileReader(LocationTextBox.Text, options)) {
-                        users = await reader.ReadAsync();
+                        WriteLine("Restoring information.");
+                        using (var reader = TemplateReader.CreateFileReader(LocationTextBox.Text, options)) {
+                            users = await reader.ReadAsync();
+                        }
+
+                        await tftClock.WriteUsersAsync(users, options);
+
+                        WriteLine("Restored Users: " + users.Count);
+                        if (options.RestoreFingerprints)
+                            WriteLine("Restored Fingerprints: " + users.SelectMany(u => u.Fingerprints).Count());
+                        if (options.RestoreFaceprints)
+                            WriteLine("Restored Faceprints: "    + users.Count(u => u.Faceprint.HasData));
                     }
-
-                    await tftClock.WriteUsersAsync(users, options);
-
-                    WriteLine("Restored Users: " + users.Count);
-                    if (options.RestoreFingerprints)
-                        WriteLine("Restored Fingerprints: " + users.SelectMany(u => u.Fingerprints).Count());
-                    if (options.RestoreFaceprints)
-                        WriteLine("Restored Faceprints: "    + users.Count(u => u.Faceprint.HasData));
+                    catch (Exception exception) {
+                        WriteLine(exception.Message);
+                    }
                 }
                 else {
                     WriteLine("Only TFT clocks are supported.");

@@ -68,17 +68,21 @@ namespace TemplateBackup.Tests
         public void Mistakes_AreReportedAndBothButtonsComeBack()
         {
             ClockFiles.Write(4380, "BW", "User|1|Ann||0|True");
+            ClockFiles.Write(4388, "TFT", "User|1|Ann||0|True");
             var mistakes = new[]
             {
                 new[] { "not an address", "4380", "Invalid IP address." },
                 new[] { "127.0.0.1", "port", "Invalid IP port." },
                 new[] { "127.0.0.1", "65536", "IP port is out of range." },
                 new[] { "127.0.0.1", "4389", "Connection failed." },
-                new[] { "127.0.0.1", "4380", "Only TFT clocks are supported." }
+                new[] { "127.0.0.1", "4380", "Only TFT clocks are supported." },
+                new[] { "127.0.0.1", "4388", "Disconnecting." }
             };
 
             using (var form = Open())
             {
+                // A file, not a folder: nothing can be written to it or read from it.
+                Get<TextBox>(form, "LocationTextBox").Text = Path.GetTempFileName();
                 foreach (var button in new[] { "BackupButton", "RestoreButton" })
                 {
                     foreach (var mistake in mistakes)
@@ -88,6 +92,7 @@ namespace TemplateBackup.Tests
 
                         Assert.Contains(mistake[2], Click(form, button));
                         Assert.True(Get<Button>(form, "BackupButton").Enabled && Get<Button>(form, "RestoreButton").Enabled);
+                        Assert.Equal("Disconnected", Get<Label>(form, "ConnectionLabel").Text);
                     }
                 }
             }
