@@ -133,7 +133,7 @@ namespace TemplateBackup
                 {
                     if (user.Faceprint.HasData)
                     {
-                        keeper.SetUserFaceStr(deviceNumber, user.Pin, 50 /*face index*/, user.Faceprint.Data, user.Faceprint.Data.Length);
+                        keeper.SetUserFaceStr(deviceNumber, user.Pin, Faceprint.TemplateIndex, user.Faceprint.Data, user.Faceprint.Data.Length);
                         FaceprintWritten.RaiseEvent(this, new FaceprintTransferEventArgs(user.Pin));
                     }
                 }
@@ -245,7 +245,7 @@ namespace TemplateBackup
                     string tmpData = null;
                     int tmpLength = 0;
 
-                    if (keeper.GetUserFaceStr(deviceNumber, user.Pin, 50 /*face index*/, ref tmpData, ref tmpLength))
+                    if (keeper.GetUserFaceStr(deviceNumber, user.Pin, Faceprint.TemplateIndex, ref tmpData, ref tmpLength))
                     {
                         user.Faceprint.Data = tmpData;
                         FaceprintRead.RaiseEvent(this, new FaceprintTransferEventArgs(user.Pin));
