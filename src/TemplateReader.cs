@@ -41,16 +41,16 @@ namespace TemplateBackup
 
         public static TemplateReader CreateFileReader(string path, RestoreOptions options)
         {
-            TextReader userReader = new StreamReader(Path.Combine(path, "Users.txt"));
+            TextReader userReader = new StreamReader(Path.Combine(path, BackupFilenames.Users));
             TextReader fingerprintReader = TextReader.Null;
             TextReader faceprintReader = TextReader.Null;
             if (options.RestoreFingerprints)
             {
-                fingerprintReader = new StreamReader(Path.Combine(path, "Fingerprints.txt"));
+                fingerprintReader = new StreamReader(Path.Combine(path, BackupFilenames.Fingerprints));
             }
             if (options.RestoreFaceprints)
             {
-                faceprintReader = new StreamReader(Path.Combine(path, "Faceprints.txt")); 
+                faceprintReader = new StreamReader(Path.Combine(path, BackupFilenames.Faceprints)); 
             }
 
             var reader = new TemplateReader(userReader, fingerprintReader, faceprintReader, options);

@@ -53,7 +53,7 @@ namespace TemplateBackup
             TextWriter writer = TextWriter.Null;
             if (options.BackupFaceprints)
             {
-                writer = new StreamWriter(Path.Combine(path, "Faceprints.txt"), false);
+                writer = new StreamWriter(Path.Combine(path, BackupFilenames.Faceprints), false);
             }                
             return writer;
         }
@@ -63,14 +63,14 @@ namespace TemplateBackup
             TextWriter writer = TextWriter.Null;
             if (options.BackupFingerprints)
             {
-                writer = new StreamWriter(Path.Combine(path, "Fingerprints.txt"), false);
+                writer = new StreamWriter(Path.Combine(path, BackupFilenames.Fingerprints), false);
             }
             return writer;
         }
 
         private static StreamWriter CreateUserWriter(string path)
         {
-            var userWriter = new StreamWriter(Path.Combine(path, "Users.txt"), false);
+            var userWriter = new StreamWriter(Path.Combine(path, BackupFilenames.Users), false);
             return userWriter;
         }
 
