@@ -53,8 +53,7 @@ namespace TemplateBackup
                 faceprintReader = new StreamReader(Path.Combine(path, BackupFilenames.Faceprints)); 
             }
 
-            var reader = new TemplateReader(userReader, fingerprintReader, faceprintReader, options);
-            return reader;
+            return new TemplateReader(userReader, fingerprintReader, faceprintReader, options);
         }
 
         public IList<User> Read()

@@ -44,8 +44,7 @@ namespace TemplateBackup
             var userWriter = CreateUserWriter(path);
             var fingerprintWriter = CreateFingerprintWriter(path, options);
             var faceprintWriter = CreateFaceprintWriter(path, options);
-            var writer = new TemplateWriter(userWriter, fingerprintWriter, faceprintWriter, options);
-            return writer;
+            return new TemplateWriter(userWriter, fingerprintWriter, faceprintWriter, options);
         }
 
         private static TextWriter CreateFaceprintWriter(string path, BackupOptions options)
@@ -70,8 +69,7 @@ namespace TemplateBackup
 
         private static StreamWriter CreateUserWriter(string path)
         {
-            var userWriter = new StreamWriter(Path.Combine(path, BackupFilenames.Users), false);
-            return userWriter;
+            return new StreamWriter(Path.Combine(path, BackupFilenames.Users), false);
         }
 
         private static void EnsurePathExists(string path)
