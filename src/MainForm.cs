@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -56,7 +55,7 @@ namespace TemplateBackup
             SetConnectStatus(false);
         }
 
-        private async void BackupButton_Click(object sender, EventArgs ex)
+        private async void BackupButton_Click(object sender, EventArgs e)
         {
             var keeper = await GetConnectedKeeperAsync();
 
