@@ -316,8 +316,7 @@ namespace TemplateBackup
             // 
             // LocationTextBox
             // 
-            LocationTextBox.Anchor                 = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left)
-            | AnchorStyles.Right)));
+            LocationTextBox.Anchor                 = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             LocationTextBox.Location               = new Point(76, 6);
             LocationTextBox.Name                   = "LocationTextBox";
             LocationTextBox.Size                   = new Size(462, 20);
@@ -336,7 +335,7 @@ namespace TemplateBackup
             // 
             // FingerprintCheckBox
             // 
-            FingerprintCheckBox.Anchor              = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            FingerprintCheckBox.Anchor              = AnchorStyles.Bottom | AnchorStyles.Left;
             FingerprintCheckBox.AutoSize            = true;
             FingerprintCheckBox.Location            = new Point(29, 270);
             FingerprintCheckBox.Name                = "FingerprintCheckBox";
@@ -347,7 +346,7 @@ namespace TemplateBackup
             // 
             // FaceprintCheckBox
             // 
-            FaceprintCheckBox.Anchor                = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            FaceprintCheckBox.Anchor                = AnchorStyles.Bottom | AnchorStyles.Left;
             FaceprintCheckBox.AutoSize              = true;
             FaceprintCheckBox.Location              = new Point(29, 293);
             FaceprintCheckBox.Name                  = "FaceprintCheckBox";
@@ -358,9 +357,9 @@ namespace TemplateBackup
             // 
             // label2
             // 
-            label2.Anchor                          = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            label2.Anchor                          = AnchorStyles.Bottom | AnchorStyles.Left;
             label2.AutoSize                        = true;
-            label2.Font                            = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            label2.Font                            = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
             label2.Location                        = new Point(12, 249);
             label2.Name                            = "label2";
             label2.Size                            = new Size(184, 13);
@@ -369,7 +368,7 @@ namespace TemplateBackup
             // 
             // label3
             // 
-            label3.Anchor                          = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            label3.Anchor                          = AnchorStyles.Bottom | AnchorStyles.Left;
             label3.AutoSize                        = true;
             label3.Location                        = new Point(201, 249);
             label3.Name                            = "label3";
@@ -379,8 +378,8 @@ namespace TemplateBackup
             // 
             // BackupButton
             // 
-            BackupButton.Anchor                    = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
-            BackupButton.Font                      = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            BackupButton.Anchor                    = AnchorStyles.Bottom | AnchorStyles.Left;
+            BackupButton.Font                      = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
             BackupButton.Location                  = new Point(12, 340);
             BackupButton.Name                      = "BackupButton";
             BackupButton.Size                      = new Size(268, 72);
@@ -391,8 +390,8 @@ namespace TemplateBackup
             // 
             // RestoreButton
             // 
-            RestoreButton.Anchor                   = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
-            RestoreButton.Font                     = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            RestoreButton.Anchor                   = AnchorStyles.Bottom | AnchorStyles.Left;
+            RestoreButton.Font                     = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
             RestoreButton.Location                 = new Point(288, 340);
             RestoreButton.Name                     = "RestoreButton";
             RestoreButton.Size                     = new Size(283, 72);
@@ -453,7 +452,7 @@ namespace TemplateBackup
             // 
             // ClearUsersCheckBox
             // 
-            ClearUsersCheckBox.Anchor              = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            ClearUsersCheckBox.Anchor              = AnchorStyles.Bottom | AnchorStyles.Left;
             ClearUsersCheckBox.AutoSize            = true;
             ClearUsersCheckBox.Location            = new Point(29, 316);
             ClearUsersCheckBox.Name                = "ClearUsersCheckBox";
@@ -464,9 +463,7 @@ namespace TemplateBackup
             // 
             // OutputTextBox
             // 
-            OutputTextBox.Anchor                   = (AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom)
-            | AnchorStyles.Left)
-            | AnchorStyles.Right);
+            OutputTextBox.Anchor                   = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             OutputTextBox.Location                 = new Point(15, 118);
             OutputTextBox.Multiline                = true;
             OutputTextBox.Name                     = "OutputTextBox";
@@ -478,7 +475,7 @@ namespace TemplateBackup
             // label7
             // 
             label7.AutoSize                        = true;
-            label7.Font                            = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            label7.Font                            = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
             label7.Location                        = new Point(12, 102);
             label7.Name                            = "label7";
             label7.Size                            = new Size(45, 13);
@@ -487,7 +484,7 @@ namespace TemplateBackup
             // 
             // ClearOutputButton
             // 
-            ClearOutputButton.Anchor               = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Right);
+            ClearOutputButton.Anchor               = AnchorStyles.Bottom | AnchorStyles.Right;
             ClearOutputButton.Location             = new Point(496, 239);
             ClearOutputButton.Name                 = "ClearOutputButton";
             ClearOutputButton.Size                 = new Size(75, 23);
