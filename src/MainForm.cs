@@ -173,8 +173,8 @@ namespace TemplateBackup
                 return false;
             }
 
-            if ((port <     0) ||
-                (port > 65535)) {
+            if ((port < IPEndPoint.MinPort) ||
+                (port > IPEndPoint.MaxPort)) {
                 WriteLine("IP port is out of range.");
                 return false;
             }
